@@ -38,6 +38,10 @@ namespace ObmeLix
 		/// <param name="values">Variable values referenced by the format string</param>
 		public void dprint(string format, params object[] values)
 		{
+			lock(this)
+			{
+				File.AppendAllText(logFileName, string.Format("{0} {1}", runTime.Elapsed, string.Format(format, values)) + Environment.NewLine);
+			}
 		} //dprint()
 	} //Logger
 } //namespace

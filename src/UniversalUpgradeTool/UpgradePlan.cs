@@ -16,6 +16,7 @@ using System.Windows.Forms;
 using System.Threading;
 using Comms;
 using UniversalUpgradeTool.Archive;
+using TekArchive = UniversalUpgradeTool.Archive.BeltaraArchive;
 
 using CommonForms;
 
