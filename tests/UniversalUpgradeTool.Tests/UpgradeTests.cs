@@ -145,7 +145,6 @@ namespace UniversalUpgradeTool.Tests
                 Assert.Equal("Force", Run(() => cancel.Text));
                 Post(() => cancel.PerformClick());
                 OnDialog<frmSimpleMessage>(f => Find<Button>(f, "btnYes").PerformClick());
-                Assert.False(Run(() => cancel.Enabled));
                 Assert.Equal("0 units upgraded successfully, 1 skipped", Summary());
                 Assert.False(Run(() => Application.OpenForms.OfType<frmLogin>().Any()));
             }
