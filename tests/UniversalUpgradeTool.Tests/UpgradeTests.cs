@@ -143,8 +143,11 @@ namespace UniversalUpgradeTool.Tests
                 Button cancel = Run(() => Find<Button>(status, "btnCancel"));
                 Run(() => cancel.PerformClick());
                 Assert.Equal("Force", Run(() => cancel.Text));
+                bool disabled = false;
+                Run(() => cancel.EnabledChanged += (s, e) => disabled |= !cancel.Enabled && cancel.Parent.Enabled);
                 Post(() => cancel.PerformClick());
                 OnDialog<frmSimpleMessage>(f => Find<Button>(f, "btnYes").PerformClick());
+                Check(WaitFor(() => disabled), "button not disabled after the abort");
                 Assert.Equal("0 units upgraded successfully, 1 skipped", Summary());
                 Assert.False(Run(() => Application.OpenForms.OfType<frmLogin>().Any()));
             }
