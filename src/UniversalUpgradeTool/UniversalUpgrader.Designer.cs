@@ -54,7 +54,7 @@ namespace UniversalUpgradeTool
             this.tableLayoutPanel1.ColumnCount = 2;
             this.tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
             this.tableLayoutPanel1.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle());
-            this.tableLayoutPanel1.Controls.Add(this.pictMainLogo, 0, 2);
+            this.tableLayoutPanel1.Controls.Add(this.pictMainLogo, 1, 2);
             this.tableLayoutPanel1.Controls.Add(this.lvClocks, 0, 0);
             this.tableLayoutPanel1.Controls.Add(this.flowLayoutPanel1, 1, 1);
             this.tableLayoutPanel1.Controls.Add(this.gbFirmare, 1, 0);

@@ -47,10 +47,10 @@ namespace UniversalUpgradeTool
 
             // The helper gets the list view and Discover button so it can fill the list and manage
             // the button itself. Its events route back here: a double click starts an upgrade just
-            // as the Upgrade button does.
+            // as the Upgrade button does, and only while that button is enabled.
             discoHelper = new Comms.DiscoveryHelper(this, lvClocks, btnDiscover);
             discoHelper.SelectionChanged += update_selected_clock_info;
-            discoHelper.DoubleClickSelect += btnUpgrade_Click;
+            discoHelper.DoubleClickSelect += (s, e) => { if (btnUpgrade.Enabled) btnUpgrade_Click(s, e); };
             discoHelper.AddSelected += AddClock_Click;
             discoHelper.clear_list();
             // The archive is still empty here, so this only clears the firmware list box.
@@ -294,10 +294,11 @@ namespace UniversalUpgradeTool
                                     }
                                 } else if (loginResult == DialogResult.Cancel)
                                 {
-                                    // Cancelling the login skips only this clock unless a cancel
-                                    // was also requested, in which case the whole run stops.
-                                    if (!token.IsCancellationRequested && !fToken.IsCancellationRequested) continue;
+                                    // Cancelling the login closes the connection and skips only
+                                    // this clock unless a cancel was also requested, in which case
+                                    // the whole run stops.
                                     conn.Close(CancellationToken.None);
+                                    if (!token.IsCancellationRequested && !fToken.IsCancellationRequested) continue;
                                     break;
                                 }
                                 else
@@ -501,6 +502,7 @@ namespace UniversalUpgradeTool
                     }
                 }
             }
+            fs.Close();
             if(firmwareSet.sections.Count == 0)
             {
                 // A null sender tells btnLoad_Click to close the form if the user cancels, since
@@ -525,7 +527,8 @@ namespace UniversalUpgradeTool
             if(res == DialogResult.OK)
             {
                 // The list box is refreshed only when Open reports success.
-                if (firmwareSet.Open(open.OpenFile())) update_available_firmware();
+                using (Stream stream = open.OpenFile())
+                    if (firmwareSet.Open(stream)) update_available_firmware();
             } else if((res == DialogResult.Cancel) && (sender == null))
             {
                 Close();

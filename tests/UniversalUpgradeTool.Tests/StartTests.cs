@@ -14,6 +14,16 @@ namespace UniversalUpgradeTool.Tests
         }
 
         [Fact]
+        public void LogoIsLaidOutBesideTheClockList()
+        {
+            Assert.Equal(new TableLayoutPanelCellPosition(1, 2), Run(() =>
+            {
+                using (var f = new UniversalUpgrader())
+                    return Find<TableLayoutPanel>(f, "tableLayoutPanel1").GetPositionFromControl(Find<PictureBox>(f, "pictMainLogo"));
+            }));
+        }
+
+        [Fact]
         public void QuitClosesTheWindow()
         {
             Assert.True(Run(() =>

@@ -140,6 +140,9 @@ namespace UniversalUpgradeTool.Tests
                 Login();
                 var status = Run(() => Application.OpenForms.OfType<frmUpgradeStatus>().Last());
                 Check(WaitFor(() => Find<Label>(status, "lblSection").Text == "Reboot"), "no reboot");
+                ListView list = Run(() => Find<ListView>(form, "lvClocks"));
+                Run(() => { list.Items[0].Selected = true; ((Comms.DiscoveryHelper)Field(form, "discoHelper")).lvClocks_DoubleClick(list, EventArgs.Empty); });
+                Assert.Same(status, Run(() => Application.OpenForms.OfType<frmUpgradeStatus>().Last()));
                 Button cancel = Run(() => Find<Button>(status, "btnCancel"));
                 Run(() => cancel.PerformClick());
                 Assert.Equal("Force", Run(() => cancel.Text));
