@@ -16,7 +16,6 @@ using System.Windows.Forms;
 using System.Threading;
 using Comms;
 using UniversalUpgradeTool.Archive;
-using TekArchive = UniversalUpgradeTool.Archive.BeltaraArchive;
 
 using CommonForms;
 
@@ -74,7 +73,7 @@ namespace UniversalUpgradeTool
         /// Archive kept from develop so that a REDEVELOP step can rebuild the plan without being
         /// given it again.
         /// </summary>
-        private TekArchive firmwareSet;
+        private BeltaraArchive firmwareSet;
 
         /// <summary>
         /// Display text for the device, built at the start of develop from the device type, the
@@ -136,7 +135,7 @@ namespace UniversalUpgradeTool
         /// version_to_uint32, is greater than the matching version the device reports, unless force
         /// is set. Most queued parts are also named in the summary.
         /// </summary>
-        public bool develop(ClockConnectionInfo info, TekArchive firmwareSet, bool force = false)
+        public bool develop(ClockConnectionInfo info, BeltaraArchive firmwareSet, bool force = false)
         {
             // Clearing and zeroing here make every call, including the one a REDEVELOP step makes,
             // start from an empty plan.
@@ -171,7 +170,7 @@ namespace UniversalUpgradeTool
             // Collects the summary. In the RCM branch its length also records whether anything has
             // been queued yet.
             StringBuilder newVersionsBldr = new StringBuilder();
-            TekArchive.Section firmware;
+            BeltaraArchive.Section firmware;
 
 
             // RCM
@@ -347,7 +346,7 @@ namespace UniversalUpgradeTool
                     // 35127296 and subDevice 0, or the host string begins with 'G'. combo is the
                     // image to send and preSectionLength the byte count added to the total. The
                     // first character of the host string picks which archive sections form it.
-                    TekArchive.Section clockFirmware = null, loaderFirmware;
+                    BeltaraArchive.Section clockFirmware = null, loaderFirmware;
                     int preSectionLength = 0;
                     byte[] combo = null;
                     string clockType = "";
