@@ -144,7 +144,7 @@ namespace UniversalUpgradeTool
 
             // Splits the model into the device type and the per-part version numbers that every
             // comparison below uses.
-            ClockConnectionInfo.NewVersionBreakdown vv = new ClockConnectionInfo.NewVersionBreakdown(info.Model);
+            ClockConnectionInfo.NewVersionBreakdown reported = new ClockConnectionInfo.NewVersionBreakdown(info.Model);
 
             target = info;
             this.firmwareSet = firmwareSet;
@@ -154,14 +154,14 @@ namespace UniversalUpgradeTool
             if(target.Name != null && target.Name.Length > 0)
             {
                 targetDescription =
-                        String.Format("{0} ({1}/{2})", vv.device,
+                        String.Format("{0} ({1}/{2})", reported.device,
                                                        target.Name,
                                                        target.ModuleSerial ?? "<NoSerial>");
             }
             else
             {
                 targetDescription =
-                        String.Format("{0} ({1})", vv.device,
+                        String.Format("{0} ({1})", reported.device,
                                                    target.ModuleSerial ?? "<NoSerial>");
             }
 
@@ -176,15 +176,15 @@ namespace UniversalUpgradeTool
             // RCM
             if(info.Protocol == 128)
             {
-                uint d;
+                uint fileVer;
 
                 firmware = firmwareSet.Get(26);  // RCM tester
                 if(firmware != null)
                 {
                     // The tester image is compared with the reported network version and goes to
                     // the "full" destination.
-                    d = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
-                    if(force || d > vv.netVersion)
+                    fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
+                    if(force || fileVer > reported.netVersion)
                     {
                         newVersionsBldr.AppendFormat("{0}Tester v{1}",
                                                      this.Count > 0 ? ", " : "",
@@ -205,10 +205,10 @@ namespace UniversalUpgradeTool
                     firmware = firmwareSet.Get(25); // RCM mainline
                     if(firmware != null)
                     {
-                        d = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
+                        fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
                         // Mainline is compared with the network version like the tester; the
                         // loader below uses the loader version instead.
-                        if(force || d > vv.netVersion)
+                        if(force || fileVer > reported.netVersion)
                         {
                             newVersionsBldr.AppendFormat("{0}Tester v{1}",
                                                          this.Count > 0 ? ", " : "",
@@ -223,8 +223,8 @@ namespace UniversalUpgradeTool
                     firmware = firmwareSet.Get(24); // RCM loader
                     if(firmware != null)
                     {
-                        d = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
-                        if(force || d > vv.loaderVersion)
+                        fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
+                        if(force || fileVer > reported.loaderVersion)
                         {
                             newVersionsBldr.AppendFormat("{0}Loader v{1}",
                                                          this.Count > 0 ? ", " : "",
@@ -253,7 +253,7 @@ namespace UniversalUpgradeTool
                 uint currentVer;
 
                 // network module
-                uint netVer = vv.netVersion;
+                uint netVer = reported.netVersion;
                 // Section 5 is the network loader, sent to "loader".
                 firmware = firmwareSet.Get(5);
                 if(firmware != null)
@@ -276,19 +276,19 @@ namespace UniversalUpgradeTool
                     // level. For example, a reported version from 35717120 to 35782655 gives
                     // 0x02000000, so a file value of 0x01000000 is skipped.
                     if(info.Protocol == 64)
-                        currentVer = vv.netVersion;
+                        currentVer = reported.netVersion;
                     else if(info.Protocol == 8)
                     {
                         // minimum required versions
-                        if(vv.netVersion < 35586048)
+                        if(reported.netVersion < 35586048)
                             currentVer = 0;
-                        else if(vv.netVersion < 35717120)
+                        else if(reported.netVersion < 35717120)
                             currentVer = 0x01000000;
-                        else if(vv.netVersion < 35782656)
+                        else if(reported.netVersion < 35782656)
                             currentVer = 0x02000000;
-                        else if(vv.netVersion < 36135427)
+                        else if(reported.netVersion < 36135427)
                             currentVer = 0x03000000;
-                        else if(vv.netVersion < 36135430)
+                        else if(reported.netVersion < 36135430)
                             currentVer = 0x04000000;
                         else
                             currentVer = 0x05000000;
@@ -318,7 +318,7 @@ namespace UniversalUpgradeTool
                 {
                     fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
 
-                    if(force || this.Count > 0 || info.Protocol == 64 || fileVer > vv.netVersion)
+                    if(force || this.Count > 0 || info.Protocol == 64 || fileVer > reported.netVersion)
                     {
                         // netVer starts as the reported network version and takes the file's value
                         // once the module is queued, so the clock check below sees the version the
@@ -338,8 +338,8 @@ namespace UniversalUpgradeTool
 
 
                 // clock
-                if(vv.hostVerString != null &&
-                   ((info.Model.ToUpper().Contains("TCG") && netVer > 35127296 && vv.subDevice == 0) || vv.hostVerString[0] == 'G'))
+                if(reported.hostVerString != null &&
+                   ((info.Model.ToUpper().Contains("TCG") && netVer > 35127296 && reported.subDevice == 0) || reported.hostVerString[0] == 'G'))
                 {
                     // This is reached when the host version string exists and either the model
                     // contains TCG in any letter case with the planned network version above
@@ -349,9 +349,9 @@ namespace UniversalUpgradeTool
                     BeltaraArchive.Section clockFirmware = null, loaderFirmware;
                     int preSectionLength = 0;
                     byte[] combo = null;
-                    string clockType = "";
+                    string clockVersion = "";
 
-                    switch(vv.hostVerString[0])
+                    switch(reported.hostVerString[0])
                     {
                         // 'E' takes clock section 13 and loader section 16 with no version check,
                         // so they are sent whenever either exists. combine_tcg_firmware receives
@@ -365,12 +365,12 @@ namespace UniversalUpgradeTool
                             {
                                 if(clockFirmware != null)
                                 {
-                                    clockType = clockFirmware.version;
+                                    clockVersion = clockFirmware.version;
                                     preSectionLength = clockFirmware.data.Length;
                                 }
                                 else
                                 {
-                                    clockType = loaderFirmware.version;
+                                    clockVersion = loaderFirmware.version;
                                     preSectionLength = loaderFirmware.data.Length;
                                 }
                                 combo = ClockConnectionRCM.combine_tcg_firmware(loaderFirmware != null ? loaderFirmware.data : null,
@@ -383,9 +383,9 @@ namespace UniversalUpgradeTool
                             clockFirmware = firmwareSet.Get(14);
                             if(clockFirmware != null)
                             {
-                                if(force || ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(clockFirmware.version) > vv.hostVersion)
+                                if(force || ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(clockFirmware.version) > reported.hostVersion)
                                 {
-                                    clockType = clockFirmware.version;
+                                    clockVersion = clockFirmware.version;
                                     preSectionLength = clockFirmware.data.Length;
                                     combo = clockFirmware.data;
                                 }
@@ -397,38 +397,38 @@ namespace UniversalUpgradeTool
                         // image. A second character '0' wraps section 13 as the clock part. Any
                         // other combination leaves combo null and queues nothing.
                         case 'G':
-                            if(vv.hostVerString[1] == '1')
+                            if(reported.hostVerString[1] == '1')
                             {
-                                if(vv.ldrVerString != null)
+                                if(reported.ldrVerString != null)
                                 {
-                                    if (vv.ldrVerString.First<char>() == 'F')
+                                    if (reported.ldrVerString.First<char>() == 'F')
                                     {
                                         clockFirmware = firmwareSet.Get(14);
                                         if (clockFirmware != null)
                                         {
-                                            clockType = clockFirmware.version;
+                                            clockVersion = clockFirmware.version;
                                             preSectionLength = clockFirmware.data.Length;
                                             combo = clockFirmware.data;
                                         }
                                     }
-                                    else if(vv.ldrVerString.First<char>() == 'E')
+                                    else if(reported.ldrVerString.First<char>() == 'E')
                                     {
                                         clockFirmware = firmwareSet.Get(16);
                                         if (clockFirmware != null)
                                         {
-                                            clockType = clockFirmware.version;
+                                            clockVersion = clockFirmware.version;
                                             preSectionLength = clockFirmware.data.Length;
                                             combo = ClockConnectionRCM.combine_tcg_firmware(clockFirmware.data, null);
                                         }
                                     }
                                 }
                             }
-                            else if(vv.hostVerString[1] == '0')
+                            else if(reported.hostVerString[1] == '0')
                             {
                                 clockFirmware = firmwareSet.Get(13);
                                 if(clockFirmware != null)
                                 {
-                                    clockType = clockFirmware.version;
+                                    clockVersion = clockFirmware.version;
                                     preSectionLength = clockFirmware.data.Length;
                                     combo = ClockConnectionRCM.combine_tcg_firmware(null, clockFirmware.data);
                                 }
@@ -446,7 +446,7 @@ namespace UniversalUpgradeTool
 
                         newVersionsBldr.AppendFormat("{0}Clock v{1}",
                                                      this.Count > 0 ? ", " : "",
-                                                     clockType);
+                                                     clockVersion);
                         this.Add(new UpgradeStep(UpgradeStep.Action.SEND_FILE,
                                                  "Upgrade clock.",
                                                  "tcg",
@@ -466,13 +466,13 @@ namespace UniversalUpgradeTool
                 // the staged path below; every other device goes to the per-model path in the else
                 // branch. isTcg holds only for a TCG device with subDevice 0, and it gates the
                 // clock, receiver and oscillator stages.
-                if(vv.device.ToString().Contains("TCG") || vv.subDevice > 0)
+                if(reported.device.ToString().Contains("TCG") || reported.subDevice > 0)
                 {
-                    bool isTcg = vv.device.ToString().Contains("TCG") && vv.subDevice == 0;
+                    bool isTcg = reported.device.ToString().Contains("TCG") && reported.subDevice == 0;
                     uint targetVer;
 
                     // pre-NTP
-                    targetVer = vv.netVersion;
+                    targetVer = reported.netVersion;
                     // Below 50426368 the device first gets section 15, sent with no version check
                     // and followed at once by a reboot. targetVer then takes the file's value, so
                     // the later checks treat the device as already moved on. If section 15 is
@@ -516,7 +516,7 @@ namespace UniversalUpgradeTool
                         if(firmware != null)
                         {
                             uint fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
-                            if(force || fileVer > vv.netVersion)
+                            if(force || fileVer > reported.netVersion)
                             {
                                 newVersionsBldr.AppendFormat("{0}Net v{1}",
                                                              this.Count > 0 ? ", " : "",
@@ -533,7 +533,7 @@ namespace UniversalUpgradeTool
                                 // 51183616 or later, get the same image sent to a second
                                 // destination as a TRY_FILE step, so a failure there does not stop
                                 // the upgrade. Its bytes are counted a second time.
-                                if (isTcg && vv.device.ToString().Contains("MPH") && targetVer >= 51183616)
+                                if (isTcg && reported.device.ToString().Contains("MPH") && targetVer >= 51183616)
                                 {
                                     this.Add(new UpgradeStep(UpgradeStep.Action.TRY_FILE,
                                                              "Upgrade secondary network module",
@@ -554,7 +554,7 @@ namespace UniversalUpgradeTool
                             if (deferredNeedReboot > 0)
                                 this.Add(new UpgradeStep(UpgradeStep.Action.PAUSE, "Prepare loader upgrade", "3000", null));
                             uint fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
-                            if(force || fileVer > vv.loaderVersion)
+                            if(force || fileVer > reported.loaderVersion)
                             {
                                 newVersionsBldr.AppendFormat("{0}Loader v{1}",
                                                              this.Count > 0 ? ", " : "",
@@ -568,7 +568,7 @@ namespace UniversalUpgradeTool
                                 totalDataSize += firmware.data.Length;
                                 deferredNeedReboot++;
 
-                                if (isTcg && vv.device.ToString().Contains("MPH") && targetVer >= 51183616)
+                                if (isTcg && reported.device.ToString().Contains("MPH") && targetVer >= 51183616)
                                 {
                                     this.Add(new UpgradeStep(UpgradeStep.Action.TRY_FILE,
                                                              "Upgrade secondary loader",
@@ -597,7 +597,7 @@ namespace UniversalUpgradeTool
                                 if(deferredNeedReboot > 0)
                                     this.Add(new UpgradeStep(UpgradeStep.Action.PAUSE, "Prepare clock upgrade", "3000", null));
                                 uint fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
-                                if(force || fileVer > vv.hostVersion)
+                                if(force || fileVer > reported.hostVersion)
                                 {
                                     newVersionsBldr.AppendFormat("{0}Clock v{1}",
                                                                  this.Count > 0 ? ", " : "",
@@ -616,7 +616,7 @@ namespace UniversalUpgradeTool
                             // The top byte of gpsVersion, read as a character, picks the receiver
                             // section: 'a' gives 9, 'b' gives 17 and 'c' gives 18. Any other value
                             // queues no receiver step.
-                            char characterization = (char)(vv.gpsVersion >> 24);
+                            char characterization = (char)(reported.gpsVersion >> 24);
                             switch(characterization)
                             {
                                 case 'a': firmware = firmwareSet.Get(9);
@@ -629,7 +629,7 @@ namespace UniversalUpgradeTool
                             if(firmware != null)
                             {
                                 uint fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
-                                if(force || fileVer > vv.gpsVersion)
+                                if(force || fileVer > reported.gpsVersion)
                                 {
                                     // A pending clock send is rebooted before the receiver. The
                                     // receiver send does not raise the count, so no reboot is
@@ -651,13 +651,13 @@ namespace UniversalUpgradeTool
                                     totalDataSize += firmware.data.Length;
                                 }
                             }
-                            if(vv.oscVerString != null) // if this is not a legacy clock
+                            if(reported.oscVerString != null) // if this is not a legacy clock
                             {
                                 firmware = firmwareSet.Get(20); // osc
                                 if(firmware != null)
                                 {
                                     uint fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
-                                    if(force || fileVer > vv.oscillatorVersion)
+                                    if(force || fileVer > reported.oscillatorVersion)
                                     {
                                         // When a clock send is still pending, the oscillator waits
                                         // for a reboot and a 15000 ms pause. It uses the same
@@ -700,7 +700,7 @@ namespace UniversalUpgradeTool
                     // subDevice. The clock section depends on the model; CM300 and models not
                     // listed get none.
                     firmware = null;
-                    switch(vv.device)
+                    switch(reported.device)
                     {
                         case ClockConnectionInfo.ModelType.NTS02E:
                         case ClockConnectionInfo.ModelType.NTS03E:
@@ -727,7 +727,7 @@ namespace UniversalUpgradeTool
                         uint fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
                         // The clock here is compared with the network version and sent to
                         // spi_scratch.
-                        if(force || fileVer > vv.netVersion)
+                        if(force || fileVer > reported.netVersion)
                         {
                             newVersionsBldr.AppendFormat("{0}Clock v{1}",
                                                          this.Count > 0 ? ", " : "",
@@ -742,7 +742,7 @@ namespace UniversalUpgradeTool
                     }
 
                     // TCG500 & CM500 need network loader update too
-                    if(vv.device.ToString().Contains("NTS"))
+                    if(reported.device.ToString().Contains("NTS"))
                     {
                         // Models whose type name contains NTS also get section 6, sent to
                         // rcm_upgrade.
@@ -750,7 +750,7 @@ namespace UniversalUpgradeTool
                         if(firmware != null)
                         {
                             uint fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
-                            if(force || fileVer > vv.netVersion)
+                            if(force || fileVer > reported.netVersion)
                             {
                                 newVersionsBldr.AppendFormat("{0}Net v{1}",
                                                              this.Count > 0 ? ", " : "",
@@ -766,7 +766,7 @@ namespace UniversalUpgradeTool
 
                     // PRPTP takes its loader from section 23, and every other model takes it from
                     // section 8.
-                    if(vv.device == ClockConnectionInfo.ModelType.PRPTP)
+                    if(reported.device == ClockConnectionInfo.ModelType.PRPTP)
                     {
                         firmware = firmwareSet.Get(23); // networking loader
                     }
@@ -778,7 +778,7 @@ namespace UniversalUpgradeTool
                     if(firmware != null)
                     {
                         uint fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
-                        if(force || fileVer > vv.loaderVersion)
+                        if(force || fileVer > reported.loaderVersion)
                         {
                             newVersionsBldr.AppendFormat("{0}Loader v{1}",
                                                             this.Count > 0 ? ", " : "",
@@ -791,7 +791,7 @@ namespace UniversalUpgradeTool
                             totalDataSize += firmware.data.Length;
 
                             // TCG500/CM500 also require this in some configuration or another
-                            if(vv.device.ToString().Contains("NTS") && vv.netVersion > 51052544)
+                            if(reported.device.ToString().Contains("NTS") && reported.netVersion > 51052544)
                             {
                                 // For NTS models with a network version above 51052544, the same
                                 // loader image is sent a second time to rcm_loader_upgrade and
@@ -805,7 +805,7 @@ namespace UniversalUpgradeTool
                         }
                     }
 
-                    if(vv.device == ClockConnectionInfo.ModelType.PRPTP)
+                    if(reported.device == ClockConnectionInfo.ModelType.PRPTP)
                     {
                         // need to upgrade net core
                         firmware = firmwareSet.Get(21); // net core
@@ -814,7 +814,7 @@ namespace UniversalUpgradeTool
                             uint fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
                             // The net core is compared with the reported fpga version and sent to
                             // "fpga".
-                            if(force || fileVer > vv.fpgaVersion)
+                            if(force || fileVer > reported.fpgaVersion)
                             {
                                 newVersionsBldr.AppendFormat("{0}NetCore v{1}",
                                                                 this.Count > 0 ? ", " : "",
@@ -837,7 +837,7 @@ namespace UniversalUpgradeTool
                     firmware = null;
                     // The receiver is chosen the same way as in the staged path, but here it comes
                     // after the reboot and has no reboot of its own.
-                    char characterization = (char)(vv.gpsVersion >> 24);
+                    char characterization = (char)(reported.gpsVersion >> 24);
                     switch(characterization)
                     {
                         case 'a': firmware = firmwareSet.Get(9);
@@ -851,7 +851,7 @@ namespace UniversalUpgradeTool
                     if(firmware != null)
                     {
                         uint fileVer = ClockConnectionInfo.NewVersionBreakdown.version_to_uint32(firmware.version);
-                        if(force || fileVer > vv.gpsVersion)
+                        if(force || fileVer > reported.gpsVersion)
                         {
                             newVersionsBldr.AppendFormat("{0}Rx v{1}",
                                                             this.Count > 0 ? ", " : "",
