@@ -265,7 +265,7 @@ namespace UniversalUpgradeTool
                     // When bits 16 to 23 of the file value are non-zero, the value compared is
                     // replaced by 0x01000000. For example 0x01020000 has 0x02 there and becomes
                     // 0x01000000, while 0x03000000 has 0 there and is kept.
-                    if((((fileVer >> 16) & 0xff) & 0xff) > 0)
+                    if(((fileVer >> 16) & 0xff) > 0)
                     {
                         fileVer = 0x01000000;
                     }
@@ -401,7 +401,7 @@ namespace UniversalUpgradeTool
                             {
                                 if(reported.ldrVerString != null)
                                 {
-                                    if (reported.ldrVerString.First<char>() == 'F')
+                                    if (reported.ldrVerString.First() == 'F')
                                     {
                                         clockFirmware = firmwareSet.Get(14);
                                         if (clockFirmware != null)
@@ -411,7 +411,7 @@ namespace UniversalUpgradeTool
                                             combo = clockFirmware.data;
                                         }
                                     }
-                                    else if(reported.ldrVerString.First<char>() == 'E')
+                                    else if(reported.ldrVerString.First() == 'E')
                                     {
                                         clockFirmware = firmwareSet.Get(16);
                                         if (clockFirmware != null)
@@ -1003,7 +1003,7 @@ namespace UniversalUpgradeTool
                                     // no address.
                                     byte protocol = 255;
 
-                                    if((conn.connectionInfo.Protocol & (byte)2/*SSH*/) > 0) // there's always one in an upgrade situation
+                                    if((conn.connectionInfo.Protocol & 2/*SSH*/) > 0) // there's always one in an upgrade situation
                                     {
                                         addr = conn.connectionInfo.RemoteAddress;
                                         protocol = conn.connectionInfo.Protocol;
@@ -1031,7 +1031,7 @@ namespace UniversalUpgradeTool
                                     // to the current connection info and returns true for it; any
                                     // other reply is ignored. newInfo stays null when no matching
                                     // device answered.
-                                    discovery.FindClocks(protocol, addr, (ushort)5000, bootDelay, delegate(ClockConnectionInfo x)
+                                    discovery.FindClocks(protocol, addr, 5000, bootDelay, delegate(ClockConnectionInfo x)
                                     {
                                         if(x.CompareTo(conn.connectionInfo) == 0)
                                         {
