@@ -45,7 +45,7 @@ namespace Comms
             if (list.SelectedItems.Count > 0 && is_add_row(list.SelectedItems[0])) AddSelected?.Invoke(sender, e);
         }
 
-        public void lvCLocks_KeyPress(object sender, KeyPressEventArgs e)
+        public void lvClocks_KeyPress(object sender, KeyPressEventArgs e)
         {
             if (e.KeyChar == (char)Keys.Enter) lvClocks_DoubleClick(sender, e);
         }

@@ -57,7 +57,7 @@ namespace UniversalUpgradeTool
             update_available_firmware();
             Text = string.Format("{0} {1}", Program.Title, Program.Version);
             lvClocks.Click += discoHelper.lvClocks_Click;
-            lvClocks.KeyPress += discoHelper.lvCLocks_KeyPress;
+            lvClocks.KeyPress += discoHelper.lvClocks_KeyPress;
             lvClocks.ItemSelectionChanged += discoHelper.lvClocks_ItemSelectionChanged;
             lvClocks.DoubleClick += discoHelper.lvClocks_DoubleClick;
             lvClocks.Resize += discoHelper.lvClocks_Resize;
@@ -362,60 +362,60 @@ namespace UniversalUpgradeTool
         private void update_available_firmware()
         {
             Archive.BeltaraArchive.Section sectionTCG = null;
-            List<string> needsRow = new List<string>();
+            List<string> rows = new List<string>();
             foreach (Archive.BeltaraArchive.Section section in firmwareSet.sections)
             {
                 switch (section.type)
                 {
                     case Archive.BeltaraArchive.SectionProduct.GPS:
-                        needsRow.Add(string.Format("GPS {0}", section.version));
+                        rows.Add(string.Format("GPS {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.TTM01_GPS:
                     case Archive.BeltaraArchive.SectionProduct.TTM01_GNSS_PTP:
                     case Archive.BeltaraArchive.SectionProduct.TTM01_GNSS_PTP_V2:
-                        needsRow.Add(string.Format("Rx {0}", section.version));
+                        rows.Add(string.Format("Rx {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.TCG_LOADER:
-                        needsRow.Add(string.Format("Loader {0}", section.version));
+                        rows.Add(string.Format("Loader {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.TCG_EEPROM:
-                        needsRow.Add(string.Format("EEPROM {0}", section.version));
+                        rows.Add(string.Format("EEPROM {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.TCG_MINILDR:
-                        needsRow.Add(string.Format("Loader {0}", section.version));
+                        rows.Add(string.Format("Loader {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.NS_ECHO_BEAR:
-                        needsRow.Add(string.Format("Net {0}", section.version));
+                        rows.Add(string.Format("Net {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.NS_V25NS_BLUE:
-                        needsRow.Add(string.Format("Net {0}", section.version));
+                        rows.Add(string.Format("Net {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.NS_PRP_PTP:
-                        needsRow.Add(string.Format("TTM01-G/PTP {0}", section.version));
+                        rows.Add(string.Format("TTM01-G/PTP {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.NS_OSC_AXIOM:
-                        needsRow.Add(string.Format("Osc-Axiom {0}", section.version));
+                        rows.Add(string.Format("Osc-Axiom {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.NETCORE:
-                        needsRow.Add(string.Format("NetCore {0}", section.version));
+                        rows.Add(string.Format("NetCore {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.PRPTP:
-                        needsRow.Add(string.Format("PRPTP {0}", section.version));
+                        rows.Add(string.Format("PRPTP {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.TCG_MINILDR_BLACK:
-                        needsRow.Add(string.Format("Loader {0}", section.version));
+                        rows.Add(string.Format("Loader {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.TCG_JUMPER:
-                        needsRow.Add(string.Format("Loader {0}", section.version));
+                        rows.Add(string.Format("Loader {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.NS_V25NS_SILVER:
-                        needsRow.Add(string.Format("Net {0}", section.version));
+                        rows.Add(string.Format("Net {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.NS_MULTISYNC:
-                        needsRow.Add(string.Format("Multisync {0}", section.version));
+                        rows.Add(string.Format("Multisync {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.NS_ECHO_ORANGE:
-                        needsRow.Add(string.Format("NTS02/03-E {0}", section.version));
+                        rows.Add(string.Format("NTS02/03-E {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.TCG_TCGENT:
                         // TCG_TCGENT and TCG_TCGENT_V2 share sectionTCG, so a section matching the
@@ -423,29 +423,29 @@ namespace UniversalUpgradeTool
                         // recent one is compared, not all earlier ones.
                         if(sectionTCG == null || sectionTCG.version != section.version)
                         {
-                            needsRow.Add(string.Format("TCG {0}", section.version));
+                            rows.Add(string.Format("TCG {0}", section.version));
                             sectionTCG = section;
                         }
                         break;
                     case Archive.BeltaraArchive.SectionProduct.TCG_TCG:
-                        needsRow.Add(string.Format("TCG {0}", section.version));
+                        rows.Add(string.Format("TCG {0}", section.version));
                         break;
                     case Archive.BeltaraArchive.SectionProduct.TCG_TCGENT_V2:
                         if (sectionTCG == null || sectionTCG.version != section.version)
                         {
-                            needsRow.Add(string.Format("TCG {0}", section.version));
+                            rows.Add(string.Format("TCG {0}", section.version));
                             sectionTCG = section;
                         }
                         break;
                     case Archive.BeltaraArchive.SectionProduct.TESTER_AVR:
                     case Archive.BeltaraArchive.SectionProduct.TESTER_ARM:
                         // Only the first tester section, AVR or ARM, produces a row.
-                        if(needsRow.Count(x => x.Contains("Tester")) == 0) needsRow.Add(string.Format("Tester {0}", section.version));
+                        if(rows.Count(x => x.Contains("Tester")) == 0) rows.Add(string.Format("Tester {0}", section.version));
                         break;
                 }
             }
             lbFirmware.Items.Clear();
-            lbFirmware.Items.AddRange(needsRow.ToArray());
+            lbFirmware.Items.AddRange(rows.ToArray());
         }
 
         /// <summary>
@@ -462,7 +462,7 @@ namespace UniversalUpgradeTool
             bool found = false;
             if (info.Length > 128)
             {
-                byte[] teksum = { (byte)'t', (byte)'e', (byte)'k', (byte)'r', (byte)'o', (byte)'n', (byte)'[' };
+                byte[] marker = { (byte)'t', (byte)'e', (byte)'k', (byte)'r', (byte)'o', (byte)'n', (byte)'[' };
                 fs.Seek(info.Length - 128, SeekOrigin.Begin);
                 fs.Read(buffer, 0, 128);
                 // Without a closing ']' in the final byte there is no trailer to parse.
@@ -472,9 +472,9 @@ namespace UniversalUpgradeTool
                     found = false;
                     int pos = 128;
                     // Walks back from the end of the buffer while bytes are printable ASCII (32 to
-                    // 126). It stops at the first position where teksum.Compare reports a match,
+                    // 126). It stops at the first position where marker.Compare reports a match,
                     // or at the first non-printable byte.
-                    while(((--pos > 0) && (buffer[pos] > 31) && (buffer[pos] < 127)) && !(found = teksum.Compare(buffer, pos)))
+                    while(((--pos > 0) && (buffer[pos] > 31) && (buffer[pos] < 127)) && !(found = marker.Compare(buffer, pos)))
                     {
                     }
                     if (found)
@@ -482,8 +482,8 @@ namespace UniversalUpgradeTool
                         string tag = "";
                         uint length = 0;
                         // File offset of the marker. For example, with the marker at buffer index
-                        // 110 in a file of length L, fileLength is L - 18.
-                        uint fileLength = (uint)(info.Length - (128 - pos));
+                        // 110 in a file of length L, markerOffset is L - 18.
+                        uint markerOffset = (uint)(info.Length - (128 - pos));
                         // Skips the seven marker bytes. The text read next ends before the ']' at
                         // index 127.
                         pos += 7;
@@ -495,7 +495,7 @@ namespace UniversalUpgradeTool
                         if (length > 0 && tag == "beltara")
                         {
                             // The archive occupies the length bytes immediately before the marker.
-                            fs.Seek(fileLength - length, SeekOrigin.Begin);
+                            fs.Seek(markerOffset - length, SeekOrigin.Begin);
                             firmwareSet.Open(fs);
                             update_available_firmware();
                         }
