@@ -194,11 +194,10 @@ namespace UniversalUpgradeTool
                         UpgradePlan plan = new UpgradePlan(this);
                         if (!noDisco)
                         {
-                            Comms.ClockConnectionInfo newInfo = null;
                             // Blocks the worker thread for up to 5000 ms. A clock that does not
                             // answer is skipped before total is counted, so it appears in no
                             // summary figure.
-                            newInfo = discoHelper.disco.Ping(clockInfo, 5000, token).Result;
+                            Comms.ClockConnectionInfo newInfo = discoHelper.disco.Ping(clockInfo, 5000, token).Result;
                             clockInfo.update_login_info(newInfo);
                             if (token.IsCancellationRequested || fToken.IsCancellationRequested) break;
                             if (newInfo == null) continue;
@@ -468,8 +467,6 @@ namespace UniversalUpgradeTool
                 // Without a closing ']' in the final byte there is no trailer to parse.
                 if(buffer[127] == ']')
                 {
-
-                    found = false;
                     int pos = 128;
                     // Walks back from the end of the buffer while bytes are printable ASCII (32 to
                     // 126). It stops at the first position where marker.Compare reports a match,
